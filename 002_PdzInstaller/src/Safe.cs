@@ -10,10 +10,10 @@ public sealed class Entry { public string Name; public long Offset, Size; }
 public static class Safe {
  /// <summary>
  /// Trailing dots or spaces and device names are rejected because Windows would strip or redirect
- /// them. The trailing backslash on the root stops a sibling such as "C:\Game2" from passing as
- /// inside "C:\Game".
+ /// them. The trailing directory separator on the root stops a sibling such as "C:\Game2" from
+ /// passing as inside "C:\Game".
  /// </summary>
- public static string Child(string root,string name){ if(string.IsNullOrWhiteSpace(name)||Path.IsPathRooted(name)||name.Contains(":")) throw new InvalidDataException("Unsafe file name: "+name); var parts=name.Replace('\\','/').Split('/'); if(parts.Any(p=>p==".."||p=="."||p.Length==0||p.EndsWith(".")||p.EndsWith(" ")||p.IndexOfAny(Path.GetInvalidFileNameChars())>=0||Regex.IsMatch(p,"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])($|\\.)",RegexOptions.IgnoreCase))) throw new InvalidDataException("Unsafe file name: "+name); var full=Path.GetFullPath(Path.Combine(root,name)); var basis=Path.GetFullPath(root).TrimEnd('\\')+"\\"; if(!full.StartsWith(basis,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("File leaves installation folder."); return full; }
+ public static string Child(string root,string name){ if(string.IsNullOrWhiteSpace(name)||Path.IsPathRooted(name)||name.Contains(":")) throw new InvalidDataException("Unsafe file name: "+name); var parts=name.Replace('\\','/').Split('/'); if(parts.Any(p=>p==".."||p=="."||p.Length==0||p.EndsWith(".")||p.EndsWith(" ")||p.IndexOfAny(Path.GetInvalidFileNameChars())>=0||Regex.IsMatch(p,"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])($|\\.)",RegexOptions.IgnoreCase))) throw new InvalidDataException("Unsafe file name: "+name); var full=Path.GetFullPath(Path.Combine(root,name)); var basis=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar; if(!full.StartsWith(basis,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("File leaves installation folder."); return full; }
  /// <summary>
  /// The bound is written as offset &gt; Length - count so it cannot overflow. The loop is needed
  /// because Stream.Read may return fewer bytes than asked.
@@ -48,7 +48,7 @@ public sealed class Disc : IDisposable {
  /// at +0x10000 wins. Dispose runs on failure because a throwing constructor leaves the caller
  /// nothing to dispose.
  /// </summary>
- public Disc(string path){PathName=Path.GetFullPath(path);IsFolder=Directory.Exists(path); if(IsFolder){foreach(var file in Safe.Files(PathName)){var name=file.Substring(PathName.TrimEnd('\\').Length+1).Replace('\\','/');Safe.Child(PathName,name);Entries.Add(new Entry(){Name=name,Size=new FileInfo(file).Length});}return;} stream=File.OpenRead(path);byte[] v=null;foreach(var off in new[]{0L,265879552L,34078720L}){if(stream.Length>=off+0x10800){var h=Safe.Read(stream,off+0x10000,0x800);if(Encoding.ASCII.GetString(h,0,20)=="MICROSOFT*XBOX*MEDIA"){partition=off;v=h;break;}}} if(v==null){Dispose();throw new InvalidDataException("This is not a supported Xbox 360 game ISO.");} try { Walk(BitConverter.ToUInt32(v,20),BitConverter.ToUInt32(v,24),"",0); if(Entries.Select(e=>e.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=Entries.Count)throw new InvalidDataException("Duplicate disc paths."); } catch{Dispose();throw;}}
+ public Disc(string path){PathName=Path.GetFullPath(path);IsFolder=Directory.Exists(path); if(IsFolder){foreach(var file in Safe.Files(PathName)){var name=file.Substring(PathName.TrimEnd(Path.DirectorySeparatorChar).Length+1).Replace('\\','/');Safe.Child(PathName,name);Entries.Add(new Entry(){Name=name,Size=new FileInfo(file).Length});}return;} stream=File.OpenRead(path);byte[] v=null;foreach(var off in new[]{0L,265879552L,34078720L}){if(stream.Length>=off+0x10800){var h=Safe.Read(stream,off+0x10000,0x800);if(Encoding.ASCII.GetString(h,0,20)=="MICROSOFT*XBOX*MEDIA"){partition=off;v=h;break;}}} if(v==null){Dispose();throw new InvalidDataException("This is not a supported Xbox 360 game ISO.");} try { Walk(BitConverter.ToUInt32(v,20),BitConverter.ToUInt32(v,24),"",0); if(Entries.Select(e=>e.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=Entries.Count)throw new InvalidDataException("Duplicate disc paths."); } catch{Dispose();throw;}}
  /// <summary>
  /// Entries form a binary tree with child links in 4-byte units. The seen and directories sets stop
  /// loops, and depth, length and count caps bound work. Child against the temp path only checks
