@@ -152,6 +152,9 @@ namespace PdzBonus {
                 ForeColor = Color.Gold, BackColor = Color.FromArgb(3, 20, 8), Dock = DockStyle.Top, Height = 120, Padding = new Padding(20)
             };
             Controls.Add(title);
+            // The menu shares its area with the video panel, added before it, so it is brought in
+            // front as Back() does.
+            menu.BringToFront();
             menu.DoubleClick += delegate { Play(); }; Shown += delegate { Start(); };
             timer.Tick += delegate { Poll(); };
             // The player and media are released before the libvlc instance they came from.
