@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 
 /// <summary>
@@ -17,6 +18,34 @@ static class Images {
     xex.CopyTo(image, 36 * 2048); file.CopyTo(image, 37 * 2048);
     string path = Path.Combine(folder, "game.iso"); File.WriteAllBytes(path, image); return path;
   }
+
+  /// <summary>
+  /// A LIVE add-on package holding one file, maps.bin: the header, then from 0xA000 the hash-table
+  /// block (SHA-1 and next block of each data block), block 0 with the file table and block 1 with
+  /// the file's bytes.
+  /// </summary>
+  public static string Package(string folder, uint titleId, byte[] data) {
+    var package = new byte[0xA000 + 3 * 4096];
+    Encoding.ASCII.GetBytes("LIVE").CopyTo(package, 0); package[891] = 1;
+    BigEndian(package, 0x340, 0xA000); BigEndian(package, 0x344, 2); BigEndian(package, 0x360, titleId);
+    Encoding.BigEndianUnicode.GetBytes("Map Pack").CopyTo(package, 0x411);
+    package[0x374] = 1;
+    int table = 0xA000 + 4096;
+    Encoding.ASCII.GetBytes("maps.bin").CopyTo(package, table); package[table + 0x28] = 8; package[table + 0x2F] = 1;
+    package[table + 0x32] = package[table + 0x33] = 0xFF; BigEndian(package, table + 0x34, (uint)data.Length);
+    data.CopyTo(package, 0xA000 + 2 * 4096);
+    using (var sha = SHA1.Create()) for (int block = 0; block < 2; block++) sha.ComputeHash(package, table + block * 4096, 4096).CopyTo(package, 0xA000 + block * 24);
+    string path = Path.Combine(folder, "maps.live"); File.WriteAllBytes(path, package); return path;
+  }
+
+  /// <summary>An XEX2 header whose execution-info record (key 262150) names the title id.</summary>
+  public static byte[] Xex(uint titleId) {
+    var xex = new byte[48];
+    Encoding.ASCII.GetBytes("XEX2").CopyTo(xex, 0); BigEndian(xex, 20, 1); BigEndian(xex, 24, 262150); BigEndian(xex, 28, 32); BigEndian(xex, 44, titleId);
+    return xex;
+  }
+
+  static void BigEndian(byte[] bytes, int position, uint value) { for (int i = 0; i < 4; i++) bytes[position + i] = (byte)(value >> (24 - 8 * i)); }
 
   static void Entry(byte[] image, int p, int right, int sector, int size, byte attributes, string name) {
     BitConverter.GetBytes((ushort)right).CopyTo(image, p + 2); BitConverter.GetBytes(sector).CopyTo(image, p + 4); BitConverter.GetBytes(size).CopyTo(image, p + 8);
