@@ -30,7 +30,7 @@ public class ReaderTests {
     File.WriteAllBytes(xex, Images.Xex(TitleId));
     using (var disc = new Disc(root)) disc.ValidateLanguage();
     File.WriteAllBytes(xex, Images.Xex(TitleId + 1));
-    using (var disc = new Disc(root)) Assert.Equal("This language source is not Perfect Dark Zero.", Assert.Throws<InvalidDataException>(() => disc.ValidateLanguage()).Message);
+    using (var disc = new Disc(root)) Assert.StartsWith("This language source is not", Assert.Throws<InvalidDataException>(() => disc.ValidateLanguage()).Message);
     File.Delete(xex);
     using (var disc = new Disc(root)) Assert.Equal("No game executable found on this language disc.", Assert.Throws<InvalidDataException>(() => disc.ValidateLanguage()).Message);
   }

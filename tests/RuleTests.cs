@@ -32,7 +32,7 @@ public class RuleTests {
   public void BonusDiscMustBeTheBonusDisc() {
     string root = Temp.Folder();
     File.WriteAllText(Path.Combine(root, "default.xex"), "game");
-    using (var disc = new Disc(root)) Assert.StartsWith("Select the Perfect Dark Zero Limited Edition Bonus DVD", Assert.Throws<InvalidDataException>(() => Engine.ValidateBonus(disc)).Message);
+    using (var disc = new Disc(root)) Assert.EndsWith("Bonus DVD, not a game disc.", Assert.Throws<InvalidDataException>(() => Engine.ValidateBonus(disc)).Message);
   }
 
   [Fact]
