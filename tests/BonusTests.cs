@@ -3,17 +3,18 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
+using PdzInstaller;
 using Xunit;
 
 public class BonusTests {
   [Fact]
   public void StartScriptPlaysAVideoInTheProbe() {
     string folder = Temp.Folder(), bin = AppDomain.CurrentDomain.BaseDirectory, probe = Path.Combine(bin, "bonus-probe.txt");
-    using (var ffmpeg = Process.Start("ffmpeg", "-loglevel error -f lavfi -i testsrc=duration=20:size=160x120:rate=25 -c:v wmv2 \"" + Path.Combine(folder, "Trailer.wmv") + "\"")) ffmpeg.WaitForExit();
+    using (var ffmpeg = Process.Start("ffmpeg", "-loglevel error -f lavfi -i testsrc=duration=20:size=160x120:rate=25 -c:v wmv2 " + Safe.Quote(Path.Combine(folder, "Trailer.wmv")))) ffmpeg.WaitForExit();
     // Sorted first, and not a video: the player must leave it out of the menu to play the trailer.
     File.WriteAllText(Path.Combine(folder, "MSGS_A.wmv"), "");
     File.Delete(probe);
-    var start = new ProcessStartInfo("bash", "\"" + Path.Combine(bin, "..", "..", "..", "..", "stubs", "bonus.sh") + "\" \"" + folder + "\" --probe") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+    var start = new ProcessStartInfo("bash", Safe.Quote(Path.Combine(bin, "..", "..", "..", "..", "stubs", "bonus.sh")) + " " + Safe.Quote(folder) + " --probe") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
     start.EnvironmentVariables["PDZ_BONUS_BIN"] = bin;
     using (var player = Process.Start(start)) {
       player.BeginOutputReadLine(); player.BeginErrorReadLine();
