@@ -20,21 +20,21 @@ static class Images {
   }
 
   /// <summary>
-  /// A LIVE add-on package holding one file, maps.bin: the header, then from 0xA000 the hash-table
-  /// block (SHA-1 and next block of each data block), block 0 with the file table and block 1 with
-  /// the file's bytes.
+  /// A LIVE add-on package holding one file, maps.bin: the header, whose volume descriptor names a
+  /// one-block file table at block 1, then from 0xA000 the hash-table block (SHA-1 and next block of
+  /// each data block), block 0 with the file's bytes and block 1 with the file table.
   /// </summary>
   public static string Package(string folder, uint titleId, byte[] data) {
     var package = new byte[0xA000 + 3 * 4096];
     Encoding.ASCII.GetBytes("LIVE").CopyTo(package, 0); package[891] = 1;
     BigEndian(package, 0x340, 0xA000); BigEndian(package, 0x344, 2); BigEndian(package, 0x360, titleId);
     Encoding.BigEndianUnicode.GetBytes("Map Pack").CopyTo(package, 0x411);
-    package[0x374] = 1;
-    int table = 0xA000 + 4096;
-    Encoding.ASCII.GetBytes("maps.bin").CopyTo(package, table); package[table + 0x28] = 8; package[table + 0x2F] = 1;
+    package[0x37C] = 1; package[0x37E] = 1;
+    int first = 0xA000 + 4096, table = first + 4096;
+    Encoding.ASCII.GetBytes("maps.bin").CopyTo(package, table); package[table + 0x28] = 8;
     package[table + 0x32] = package[table + 0x33] = 0xFF; BigEndian(package, table + 0x34, (uint)data.Length);
-    data.CopyTo(package, 0xA000 + 2 * 4096);
-    using (var sha = SHA1.Create()) for (int block = 0; block < 2; block++) sha.ComputeHash(package, table + block * 4096, 4096).CopyTo(package, 0xA000 + block * 24);
+    data.CopyTo(package, first);
+    using (var sha = SHA1.Create()) for (int block = 0; block < 2; block++) sha.ComputeHash(package, first + block * 4096, 4096).CopyTo(package, 0xA000 + block * 24);
     string path = Path.Combine(folder, "maps.live"); File.WriteAllBytes(path, package); return path;
   }
 

@@ -47,9 +47,9 @@ public class ReaderTests {
       package.Extract(output, n => {}, CancellationToken.None);
       Assert.Equal(data, File.ReadAllBytes(Path.Combine(output, "maps.bin")));
     }
-    var bytes = File.ReadAllBytes(path); bytes[0xA000 + 2 * 4096 + 5] ^= 1; File.WriteAllBytes(path, bytes);
+    var bytes = File.ReadAllBytes(path); bytes[0xA000 + 4096 + 5] ^= 1; File.WriteAllBytes(path, bytes);
     using (var package = new Stfs(path))
-      Assert.Equal("Damaged add-on: block 1 failed verification. Select a clean copy.", Assert.Throws<InvalidDataException>(() => package.Verify()).Message);
+      Assert.Equal("Damaged add-on: block 0 failed verification. Select a clean copy.", Assert.Throws<InvalidDataException>(() => package.Verify()).Message);
     Assert.Equal("This add-on belongs to a different game.", Assert.Throws<InvalidDataException>(() => new Stfs(Images.Package(root, TitleId + 1, data))).Message);
   }
 }
