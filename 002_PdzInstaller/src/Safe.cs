@@ -31,10 +31,11 @@ public static class Safe {
  /// </summary>
  public static IEnumerable<string> Files(string path){foreach(var file in Directory.GetFiles(path)){if((File.GetAttributes(file)&FileAttributes.ReparsePoint)!=0)throw new IOException("Linked source files are not supported.");yield return file;}foreach(var folder in Directory.GetDirectories(path)){if((File.GetAttributes(folder)&FileAttributes.ReparsePoint)!=0)throw new IOException("Linked source folders are not supported.");foreach(var file in Files(folder))yield return file;}}
  /// <summary>
- /// Embedded quotes are removed rather than escaped, so the result stays one argument. 1610612736
- /// bytes gives "1.50 GB".
+ /// Embedded quotes are removed rather than escaped, and trailing backslashes are doubled so they
+ /// cannot escape the closing quote, so the result stays one argument. 1610612736 bytes gives
+ /// "1.50 GB".
  /// </summary>
- public static string Quote(string s){return "\""+s.Replace("\"","")+"\"";} public static string Size(long n){return (n/1073741824.0).ToString("0.00")+" GB";}
+ public static string Quote(string s){s=s.Replace("\"","");return "\""+s+new string('\\',s.Length-s.TrimEnd('\\').Length)+"\"";} public static string Size(long n){return (n/1073741824.0).ToString("0.00")+" GB";}
  public static void Write(string p,string s){Directory.CreateDirectory(Path.GetDirectoryName(p));File.WriteAllText(p,s,new UTF8Encoding(false));}
 }
 public sealed class Disc : IDisposable {
