@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Windows.Forms;
 using PdzInstaller;
 using Xunit;
 
@@ -25,5 +27,12 @@ public class BonusTests {
         Assert.True(playing);
       } finally { player.Kill(); player.WaitForExit(); }
     }
+  }
+
+  [Fact]
+  public void MenuStandsInFrontOfTheVideoAtStart() {
+    var type = Type.GetType("PdzBonus.Player, PdzBonus");
+    using (var player = (Form)Activator.CreateInstance(type, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { new[] { Temp.Folder() } }, null))
+      Assert.IsType<ListBox>(player.GetChildAtPoint(new Point(player.ClientSize.Width / 2, player.ClientSize.Height / 2)));
   }
 }
