@@ -4,7 +4,7 @@
 # it with the given arguments. PDZ_BONUS_BIN names another folder holding the built PdzBonus.exe.
 set -euo pipefail
 stubs="$(cd "$(dirname "$0")" && pwd)"
-bin="${PDZ_BONUS_BIN:-$stubs/../003_PdzBonus/bin/Debug/net48}"
+bin="${PDZ_BONUS_BIN:-$stubs/../PdzBonus/bin/Debug/net48}"
 lib="$(dirname "$(readlink -f "$(ls /usr/lib/*/libvlc.so.5 | head -n 1)")")"
 gcc -shared -fPIC -O2 -o "$bin/libkernel32.so" "$stubs/kernel32.c" -ldl
 gcc -shared -fPIC -O2 -o "$bin/libxinput1_4.so" "$stubs/xinput.c"
