@@ -74,7 +74,7 @@ public static void ValidateBonus(Disc disc) { var xex=disc.Entries.SingleOrDefau
    // not yet on the plan. With duplicate names, the first package is kept.
    foreach(var dp in choice.Dlc) foreach(var path in PackageFiles(dp,plan)) { var package=new Stfs(path); if(package.ContentType!=2){package.Dispose();throw new InvalidDataException("The selected file is not a DLC package.");} if(plan.Dlc.Any(d=>d.Name==package.Name)) package.Dispose(); else plan.Dlc.Add(package); }
    if(choice.Dlc.Count>0 && plan.Dlc.Count==0) throw new InvalidDataException("No DLC packages found in the selected sources.");
-   foreach(var o in plan.Dlc) { try{o.Verify();}catch(Exception ex){throw new InvalidDataException(o.DisplayName+": "+ex.Message,ex);} }
+   foreach(var package in plan.Dlc) { try{package.Verify();}catch(Exception ex){throw new InvalidDataException(package.DisplayName+": "+ex.Message,ex);} }
    if(choice.Bonus!="") {
     string bonusPath=choice.Bonus;
     if(Path.GetExtension(bonusPath).Equals(".zip",StringComparison.OrdinalIgnoreCase)) {
@@ -107,7 +107,7 @@ public static void ValidateBonus(Disc disc) { var xex=disc.Entries.SingleOrDefau
    foreach(var package in plan.Updates) foreach(var entry in package.Entries) { sizes["update/"+entry.Name]=entry.Size; if(entry.Name.Equals("default.xexp",StringComparison.OrdinalIgnoreCase)) { sizes["assets/default.xexp"]=entry.Size; plan.Bytes+=entry.Size; } }
    foreach(var package in plan.Dlc) foreach(var entry in package.Entries) sizes["user/0000000000000000/4D5307D3/00000002/"+package.Name+"/"+entry.Name]=entry.Size;
    foreach(var file in plan.Payload) sizes[file.destination.Replace('\\','/')]=file.size;
-   if(plan.Game.IsRev1) { sizes["assets/default.xex"]=20856832L; plan.Bytes+=20856832L+20840448L; Rev1.ValidateTools(); }
+   if(plan.Game.IsRev1) { sizes["assets/default.xex"]=Rev1.OutputSize; plan.Bytes+=Rev1.OutputSize+20840448L; Rev1.ValidateTools(); }
    // InstallBytes is the final footprint keyed by destination path. Bytes is the work total used
    // for progress and the space check.
    plan.InstallBytes=sizes.Values.Sum()+plan.BonusBytes; plan.Bytes+=plan.BonusBytes;
@@ -154,7 +154,7 @@ public static void ValidateBonus(Disc disc) { var xex=disc.Entries.SingleOrDefau
    phase="Installing title update";
    // The hash is checked again on the extracted file, because these bytes are read anew from the
    // package.
-   foreach(var usd in plan.Updates) { string temp=Path.Combine(staging,"update"); usd.Extract(temp,progress,token); string xexp=Path.Combine(temp,"default.xexp"); if(Safe.Hash(xexp)!="2911caf084272fd22199956359e96055539e809e34550600ec73d6d06b0b2c78") throw new InvalidDataException("This title update does not match the supported Title Update 3."); copy(xexp,Path.Combine(assets,"default.xexp")); }
+   foreach(var update in plan.Updates) { string temp=Path.Combine(staging,"update"); update.Extract(temp,progress,token); string xexp=Path.Combine(temp,"default.xexp"); if(Safe.Hash(xexp)!="2911caf084272fd22199956359e96055539e809e34550600ec73d6d06b0b2c78") throw new InvalidDataException("This title update does not match the supported Title Update 3."); copy(xexp,Path.Combine(assets,"default.xexp")); }
    phase="Installing map packs"; foreach(var content in plan.Dlc) {detail=content.DisplayName;content.Extract(Safe.Child(staging,"user/0000000000000000/4D5307D3/00000002/"+content.Name),progress,token);}
    phase="Installing display and voice languages";
    // Existing files are never overwritten, so the game disc's copy wins over any language disc.
@@ -165,8 +165,7 @@ public static void ValidateBonus(Disc disc) { var xex=disc.Entries.SingleOrDefau
    if(plan.BonusDisc!=null){phase="Installing Bonus DVD content";foreach(var entry in plan.BonusDisc.Entries){detail=entry.Name;plan.BonusDisc.Copy(entry,Safe.Child(staging,"bonus/contents/"+entry.Name),progress,token);}}
    phase="Finishing installation";detail="";
    token.ThrowIfCancellationRequested();
-   string gpu=plan.UsesTu3?"xenos":"xenos";
-   string hardware="gpu_plugin = \""+gpu+"\"\npdz_unlock_all_missions = false\npdz_walk_speed = 20.0\npdz_cutscene_timing_fix = true"
+   string hardware="gpu_plugin = \"xenos\"\npdz_unlock_all_missions = false\npdz_walk_speed = 20.0\npdz_cutscene_timing_fix = true"
     +"\nmnk_mode = true\nmnk_mouse = true\npdz_mouse_menu_navigation = true\nasync_shader_compilation = true\nasync_depth_only_pipelines = true\nshared_memory_skip_unchanged_uploads = true\nvulkan_hoist_shared_memory_uploads = true\nvulkan_max_frames_in_flight = 2\nvulkan_allow_present_mode_fifo_latest_ready = true\nvulkan_resolve_into_textures = true\nasync_pipeline_wait_ms = 0\npdz_pause_for_shaders = false\nvulkan_async_skip_incomplete_frames = false\nvsync = false\npresent_letterbox = false\npdz_cutscene_60fps = false"
     +"\nuser_language = "+TextIds[plan.Choice.TextLanguage]+"\npdz_dub_language = "+Array.IndexOf(DubNames,plan.Choice.Dub)
     +"\ndev_debug_runtime = false\n";
