@@ -105,8 +105,7 @@ namespace PdzBonus {
                 AutoSize = true, Margin = new Padding(5, 3, 15, 5)
             };
             controls.Controls.Add(help); controls.SetFlowBreak(help, true);
-            foreach (string item in new [] { "Menu", "Pause / Play", "-10 seconds", "+10 seconds", "Exit" }) {
-                string label = item;
+            foreach (string label in new [] { "Menu", "Pause / Play", "-10 seconds", "+10 seconds", "Exit" }) {
                 Button b = new Button {
                     Text = label, AutoSize = true, BackColor = Color.FromArgb(25, 65, 20), ForeColor = Color.White,
                     FlatStyle = FlatStyle.Flat
